@@ -1,6 +1,7 @@
 /*
  * Exports the mail of the PST file named in global_var.pst_file into EML files under
- * global_var.output, with one directory per folder path. Eml_format makes two passes: first it
+ * global_var.output, with one directory per folder path. Eml_format loads the licence and hands
+ * on to Eml_export, which makes two passes: first it
  * walks the root's subfolders, collects backslash-joined folder paths for the chosen del_emails
  * mode and sums their ContentCount; then it revisits each path, recreates it as a directory and
  * converts every message through a temporary MSG file into an EML file. Progress counters, the
@@ -42,21 +43,41 @@ namespace OutlookExport_new
 
         public static void Eml_format()
         {
-            // Relative folder paths such as "Inbox\Work\Old", built in the first pass. Each one
-            // serves as a directory name under the output folder and as the key for finding the
-            // folder again in the second pass.
-            List<string> lst = new List<string>();
-
-            // Any exception that escapes the inner handlers, including a failed licence load or
-            // PST open, ends the method with no message, and the counters keep whatever values
-            // they had at that moment.
+            // A failed licence load ends the method with no message, before anything is read or
+            // written, and the counters keep their values.
             try
             {
                 Aspose.Email.License lic = new Aspose.Email.License();
                 // The licence file name is relative, so it is resolved against the process working
                 // directory.
                 lic.SetLicense("Aspose.Email.lic");
+            }
+            catch (System.Exception ex)
+            {
+                return;
+            }
+            Eml_export();
+        }
 
+        /* 
+         * Function: Eml_export
+         * Purpose: Writing the mail of the PST file into EML files, once the licence is loaded
+         * Parameters: Static
+         * Return: Nil
+         */
+
+        internal static void Eml_export()
+        {
+            // Relative folder paths such as "Inbox\Work\Old", built in the first pass. Each one
+            // serves as a directory name under the output folder and as the key for finding the
+            // folder again in the second pass.
+            List<string> lst = new List<string>();
+
+            // Any exception that escapes the inner handlers, including a failed PST open, ends
+            // the method with no message, and the counters keep whatever values they had at that
+            // moment.
+            try
+            {
                 PersonalStorage pst = PersonalStorage.FromFile(global_var.pst_file);
                 // The first pass starts from the top-level folders only; deeper levels are reached
                 // through the explicit nested loops below.
