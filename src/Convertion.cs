@@ -338,9 +338,11 @@ namespace OutlookExport_new
                         {
                             DirectoryInfo info = Directory.CreateDirectory(global_var.output + "\\" + temp);
                             operation_folder = global_var.output + "\\" + temp + "\\";
-                            // The whole stored path is passed to a single GetSubFolder call on the
-                            // root, unlike the "All" branch, which walks segment by segment.
-                            FolderInfo fi = pst.RootFolder.GetSubFolder(temp);
+                            // The stored path is resolved one segment at a time from the root,
+                            // as in the "All" branch.
+                            FolderInfo fi = pst.RootFolder;
+                            foreach (string name in temp.Split('\\'))
+                                fi = fi.GetSubFolder(name);
                             try
                             {
                                 // Each message goes through the same steps as in the "All" branch:

@@ -86,6 +86,15 @@ namespace OutlookExport_new
         }
 
         [Fact]
+        public void Except_saves_subfolder_mail()
+        {
+            string output = Start(enron, "Except");
+            Convertion.Eml_export();
+            Assert.Single(Emls(Path.Combine(output, mlokay)));
+            Assert.Equal(0, global_var.total_left);
+        }
+
+        [Fact]
         public void Stop_and_pause_hold_back_the_messages()
         {
             string output = Start(enron, "All");
