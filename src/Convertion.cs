@@ -74,11 +74,11 @@ namespace OutlookExport_new
             List<string> lst = new List<string>();
 
             // Any exception that escapes the inner handlers, including a failed PST open, ends
-            // the method with no message, and the counters keep whatever values they had at that
-            // moment.
+            // the method in the catch below, which closes the PST and shows the error.
+            PersonalStorage pst = null;
             try
             {
-                PersonalStorage pst = PersonalStorage.FromFile(global_var.pst_file);
+                pst = PersonalStorage.FromFile(global_var.pst_file);
                 // The first pass starts from the top-level folders only; deeper levels are reached
                 // through the explicit nested loops below.
                 FolderInfoCollection fc = pst.RootFolder.GetSubFolders();
@@ -173,15 +173,16 @@ namespace OutlookExport_new
                 }
 
                 // Zero happens when every listed folder is empty or, in "Only" mode, when no
-                // top-level folder is named Deleted Items. The user is told and the method returns
-                // with done still false.
+                // top-level folder is named Deleted Items. The user is told, the PST is closed and
+                // the method returns with done still false.
                 if (total_emails == 0)
                 {
                     System.Windows.Forms.MessageBox.Show("The PST file(s) you have selected has no emails" + Environment.NewLine + "Please select any other PST file(s)!", "PST to EML", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    pst.Dispose();
                     return;
                 }
 
-                // Set before any conversion. Each message processed moves one unit from total_left
+                // Set before any conversion. Each message saved moves one unit from total_left
                 // to total_done: with a total of 10, after three messages done is 3 and left is 7.
                 global_var.total_emails = total_emails;
                 global_var.total_left = total_emails;
@@ -291,10 +292,10 @@ namespace OutlookExport_new
                                     {
                                         // The fallback name keeps only ASCII letters, digits, '.',
                                         // '_', ' ' and '-'. For example "Re: Q&A / plan" becomes
-                                        // "Re QA  plan" because ':', '&' and '/' are dropped. No
-                                        // suffix search is made for this name.
+                                        // "Re QA  plan" because ':', '&' and '/' are dropped. A
+                                        // name already taken gets a numeric suffix, as above.
                                         StringBuilder createdFileName = new StringBuilder();
-                                        string subj = l_message.Subject;
+                                        string subj = l_message.Subject ?? "";
 
                                         for (int i = 0; i < subj.Length; i++)
                                         {
@@ -302,8 +303,17 @@ namespace OutlookExport_new
                                             if ((temp_char >= '0' && temp_char <= '9') || (temp_char >= 'A' && temp_char <= 'Z') || (temp_char >= 'a' && temp_char <= 'z') || (temp_char == '.' || temp_char == '_' || temp_char == ' ' || temp_char == '-'))
                                                 createdFileName.Append(temp_char);
                                         }
+                                        if (File.Exists(operation_folder + createdFileName.ToString() + ".eml"))
+                                        {
+                                            t = 1;
+                                            while (File.Exists(operation_folder + createdFileName.ToString() + "(" + t.ToString() + ").eml"))
+                                            {
+                                                t += 1;
+                                            }
+                                            createdFileName.Append("(" + t.ToString() + ")");
+                                        }
                                         // If the cleaned name also fails to save, the message is
-                                        // left out with no record of it.
+                                        // left out and not counted as done.
                                         try
                                         {
                                             l_message.Save(tmp + createdFileName.ToString() + ".msg");
@@ -311,16 +321,13 @@ namespace OutlookExport_new
                                             EmlSaveOptions options = new EmlSaveOptions(MailMessageSaveType.EmlFormat);
                                             eml_content.Save(operation_folder + createdFileName.ToString() + ".eml", options);
                                             File.Delete(tmp + createdFileName.ToString() + ".msg");
+                                            global_var.total_done += 1;
+                                            global_var.total_left -= 1;
                                         }
                                         catch
                                         {
 
                                         }
-                                        // The counters advance whether or not the fallback save
-                                        // worked, so total_left still reaches the end of the
-                                        // folder.
-                                        global_var.total_done += 1;
-                                        global_var.total_left -= 1;
                                     }
                                 }
                             }
@@ -396,13 +403,22 @@ namespace OutlookExport_new
                                             // ASCII letters, digits, '.', '_', ' ' and '-' are
                                             // kept.
                                             StringBuilder createdFileName = new StringBuilder();
-                                            string subj = l_message.Subject;
+                                            string subj = l_message.Subject ?? "";
 
                                             for (int i = 0; i < subj.Length; i++)
                                             {
                                                 char temp_char = subj[i];
                                                 if ((temp_char >= '0' && temp_char <= '9') || (temp_char >= 'A' && temp_char <= 'Z') || (temp_char >= 'a' && temp_char <= 'z') || (temp_char == '.' || temp_char == '_' || temp_char == ' ' || temp_char == '-'))
                                                     createdFileName.Append(temp_char);
+                                            }
+                                            if (File.Exists(operation_folder + createdFileName.ToString() + ".eml"))
+                                            {
+                                                t = 1;
+                                                while (File.Exists(operation_folder + createdFileName.ToString() + "(" + t.ToString() + ").eml"))
+                                                {
+                                                    t += 1;
+                                                }
+                                                createdFileName.Append("(" + t.ToString() + ")");
                                             }
                                             try
                                             {
@@ -411,15 +427,13 @@ namespace OutlookExport_new
                                                 EmlSaveOptions options = new EmlSaveOptions(MailMessageSaveType.EmlFormat);
                                                 eml_content.Save(operation_folder + createdFileName.ToString() + ".eml", options);
                                                 File.Delete(tmp + createdFileName.ToString() + ".msg");
+                                                global_var.total_done += 1;
+                                                global_var.total_left -= 1;
                                             }
                                             catch
                                             {
 
                                             }
-                                            // As in the "All" branch, a message counts as done
-                                            // even when its fallback save failed.
-                                            global_var.total_done += 1;
-                                            global_var.total_left -= 1;
                                         }
                                     }
                                 }
@@ -490,13 +504,22 @@ namespace OutlookExport_new
                                             // Same cleaned-name rule as the other branches, so the
                                             // three modes name fallback files the same way.
                                             StringBuilder createdFileName = new StringBuilder();
-                                            string subj = l_message.Subject;
+                                            string subj = l_message.Subject ?? "";
 
                                             for (int i = 0; i < subj.Length; i++)
                                             {
                                                 char temp_char = subj[i];
                                                 if ((temp_char >= '0' && temp_char <= '9') || (temp_char >= 'A' && temp_char <= 'Z') || (temp_char >= 'a' && temp_char <= 'z') || (temp_char == '.' || temp_char == '_' || temp_char == ' ' || temp_char == '-'))
                                                     createdFileName.Append(temp_char);
+                                            }
+                                            if (File.Exists(operation_folder + createdFileName.ToString() + ".eml"))
+                                            {
+                                                t = 1;
+                                                while (File.Exists(operation_folder + createdFileName.ToString() + "(" + t.ToString() + ").eml"))
+                                                {
+                                                    t += 1;
+                                                }
+                                                createdFileName.Append("(" + t.ToString() + ")");
                                             }
                                             try
                                             {
@@ -505,15 +528,13 @@ namespace OutlookExport_new
                                                 EmlSaveOptions options = new EmlSaveOptions(MailMessageSaveType.EmlFormat);
                                                 eml_content.Save(operation_folder + createdFileName.ToString() + ".eml", options);
                                                 File.Delete(tmp + createdFileName.ToString() + ".msg");
+                                                global_var.total_done += 1;
+                                                global_var.total_left -= 1;
                                             }
                                             catch
                                             {
 
                                             }
-                                            // The counters advance for every message reached,
-                                            // whether or not it was saved.
-                                            global_var.total_done += 1;
-                                            global_var.total_left -= 1;
                                         }
                                     }
                                 }
@@ -535,7 +556,9 @@ namespace OutlookExport_new
             }
             catch (System.Exception ex)
             {
-
+                if (pst != null)
+                    pst.Dispose();
+                System.Windows.Forms.MessageBox.Show(ex.Message, "PST to EML", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

@@ -89,6 +89,8 @@ namespace OutlookExport_new
             global_var.del_emails = (string)cmb_del_emails.SelectedItem;
             global_var.stp = false;
             global_var.pause = false;
+            global_var.done = false;
+            global_var.total_done = 0;
             btn_pause.Text = "Pause";
             btn_convert.Enabled = false;
             lbl_progress.Text = "Counting emails...";

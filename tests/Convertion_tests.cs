@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Mbox_Converter;
 using Xunit;
 
@@ -41,6 +42,25 @@ namespace OutlookExport_new
             Assert.Equal(5, global_var.total_done);
         }
 
+        // A PST that cannot be opened is reported in a message box, which the test closes.
+        [Fact]
+        public void Failed_open_is_shown()
+        {
+            Start(Path.Combine(testdata, "missing.pst"), "All");
+            Thread worker = new Thread(Convertion.Eml_export);
+            worker.Start();
+            Form box = null;
+            for (int i = 0; i < 500 && box == null; i++)
+            {
+                Thread.Sleep(10);
+                box = Application.OpenForms.Cast<Form>().FirstOrDefault();
+            }
+            Assert.NotNull(box);
+            Assert.Equal("PST to EML", box.Text);
+            box.Invoke((MethodInvoker)box.Close);
+            worker.Join();
+        }
+
         [Fact]
         public void All_saves_every_folder_and_message()
         {
@@ -68,7 +88,8 @@ namespace OutlookExport_new
             foreach (string name in new[] { "", "(1)", "(2)", "(3)" })
                 Assert.True(File.Exists(Path.Combine(personal, "FW: ONEOK ski trip" + name + ".eml")), name);
             Assert.False(File.Exists(Path.Combine(personal, "FW: ONEOK ski trip(4).eml")));
-            Assert.True(File.Exists(Path.Combine(personal, "Fwd RE Party Request-the Galleria - Sat 8112001 400 PM.eml")));
+            foreach (string name in new[] { "", "(1)" })
+                Assert.True(File.Exists(Path.Combine(personal, "Fwd RE Party Request-the Galleria - Sat 8112001 400 PM" + name + ".eml")), name);
         }
 
         [Fact]
