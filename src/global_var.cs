@@ -14,7 +14,7 @@ namespace Mbox_Converter
         public static string del_emails;
 
         // done turns true once total_emails has been counted; total_left and total_done move by
-        // one for each message.
+        // one for each message saved.
         public static bool done;
         public static int total_emails;
         public static int total_left;
