@@ -203,7 +203,7 @@ namespace OutlookExport_new
                     {
                         // CreateDirectory also creates any missing parents and does nothing if the
                         // directory already exists, so the order of paths in lst does not matter.
-                        DirectoryInfo info = Directory.CreateDirectory(global_var.output + "\\" + temp);
+                        Directory.CreateDirectory(global_var.output + "\\" + temp);
                         operation_folder = global_var.output + "\\" + temp + "\\";
 
                         FolderInfo fi;
@@ -343,7 +343,7 @@ namespace OutlookExport_new
                         // than the top-level Deleted Items are exported.
                         if (temp.ToUpper() != "DELETED ITEMS")
                         {
-                            DirectoryInfo info = Directory.CreateDirectory(global_var.output + "\\" + temp);
+                            Directory.CreateDirectory(global_var.output + "\\" + temp);
                             operation_folder = global_var.output + "\\" + temp + "\\";
                             // The stored path is resolved one segment at a time from the root,
                             // as in the "All" branch.
@@ -450,7 +450,7 @@ namespace OutlookExport_new
                         // matches the single kind of entry the first pass adds in this mode.
                         if (temp.ToUpper() == "DELETED ITEMS")
                         {
-                            DirectoryInfo info = Directory.CreateDirectory(global_var.output + "\\" + temp);
+                            Directory.CreateDirectory(global_var.output + "\\" + temp);
                             operation_folder = global_var.output + "\\" + temp + "\\";
                             // The folder is looked up directly under the root, since this mode
                             // only lists that top-level folder.
