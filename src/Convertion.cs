@@ -190,30 +190,30 @@ namespace OutlookExport_new
                 global_var.total_done = 0;
 
 
-                foreach (string temp in lst)
+                foreach (string folder_path in lst)
                 {
                     // t is the numeric suffix used for duplicate subjects inside this folder; it
                     // is set to 1 again before each search for a free name.
                     int t = 0;
                     // A display name containing ".." could point outside the output folder once
                     // joined, so such paths are skipped entirely.
-                    if (!IsInsideOutput(temp))
+                    if (!IsInsideOutput(folder_path))
                         continue;
                     if (global_var.del_emails == "All")
                     {
                         // CreateDirectory also creates any missing parents and does nothing if the
                         // directory already exists, so the order of paths in lst does not matter.
-                        Directory.CreateDirectory(global_var.output + "\\" + temp);
-                        operation_folder = global_var.output + "\\" + temp + "\\";
+                        Directory.CreateDirectory(global_var.output + "\\" + folder_path);
+                        operation_folder = global_var.output + "\\" + folder_path + "\\";
 
                         FolderInfo fi;
 
                         // Nested paths are resolved one segment at a time: "Inbox\Work\Old"
                         // becomes root.GetSubFolder("Inbox"), then .GetSubFolder("Work"), then
                         // .GetSubFolder("Old").
-                        if (temp.Contains("\\"))
+                        if (folder_path.Contains("\\"))
                         {
-                            string[] list = temp.Split('\\');
+                            string[] list = folder_path.Split('\\');
 
                             fi = pst.RootFolder.GetSubFolder(list[0]);
 
@@ -224,7 +224,7 @@ namespace OutlookExport_new
                         }
                         else
                         {
-                            fi = pst.RootFolder.GetSubFolder(temp);
+                            fi = pst.RootFolder.GetSubFolder(folder_path);
 
                         }
                         // A failure while reading this folder's contents ends only this folder;
@@ -341,14 +341,14 @@ namespace OutlookExport_new
                     {
                         // Repeats the first pass's filter on the stored path, so only paths other
                         // than the top-level Deleted Items are exported.
-                        if (temp.ToUpper() != "DELETED ITEMS")
+                        if (folder_path.ToUpper() != "DELETED ITEMS")
                         {
-                            Directory.CreateDirectory(global_var.output + "\\" + temp);
-                            operation_folder = global_var.output + "\\" + temp + "\\";
+                            Directory.CreateDirectory(global_var.output + "\\" + folder_path);
+                            operation_folder = global_var.output + "\\" + folder_path + "\\";
                             // The stored path is resolved one segment at a time from the root,
                             // as in the "All" branch.
                             FolderInfo fi = pst.RootFolder;
-                            foreach (string name in temp.Split('\\'))
+                            foreach (string name in folder_path.Split('\\'))
                                 fi = fi.GetSubFolder(name);
                             try
                             {
@@ -448,13 +448,13 @@ namespace OutlookExport_new
                     {
                         // Only a path equal to "Deleted Items", ignoring case, is exported, which
                         // matches the single kind of entry the first pass adds in this mode.
-                        if (temp.ToUpper() == "DELETED ITEMS")
+                        if (folder_path.ToUpper() == "DELETED ITEMS")
                         {
-                            Directory.CreateDirectory(global_var.output + "\\" + temp);
-                            operation_folder = global_var.output + "\\" + temp + "\\";
+                            Directory.CreateDirectory(global_var.output + "\\" + folder_path);
+                            operation_folder = global_var.output + "\\" + folder_path + "\\";
                             // The folder is looked up directly under the root, since this mode
                             // only lists that top-level folder.
-                            FolderInfo fi = pst.RootFolder.GetSubFolder(temp);
+                            FolderInfo fi = pst.RootFolder.GetSubFolder(folder_path);
                             try
                             {
                                 MessageInfoCollection mic = fi.GetContents();
